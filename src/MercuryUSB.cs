@@ -335,7 +335,7 @@ public class MercuryUSB : INotifyPropertyChanged
             _RegisterWrite((byte)(address), datawrite);
         
             busy = 0;
-            ConsoleWriteLine(" Wrote 0x" + datawrite.ToString("X").PadLeft(8, '0') + " => FPGA address 0x" + address.ToString());
+            ConsoleWriteLine(" Wrote 0x" + datawrite.ToString("X").PadLeft(8, '0') + " => FPGA address 0x" + address.ToString("X2"));
         });
         threadregwrite.IsBackground = true;
         threadregwrite.Start();
@@ -352,7 +352,7 @@ public class MercuryUSB : INotifyPropertyChanged
 
 
             busy = 0;
-            ConsoleWriteLine("  Read 0x" + dataread.ToString("X").PadLeft(8, '0') + " <= FPGA address 0x" + address.ToString());
+            ConsoleWriteLine("  Read 0x" + dataread.ToString("X").PadLeft(8, '0') + " <= FPGA address 0x" + address.ToString("X2"));
         });
         threadregread.IsBackground = true;
         threadregread.Start();

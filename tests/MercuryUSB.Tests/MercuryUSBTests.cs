@@ -53,4 +53,13 @@ public class MercuryUSBTests : IDisposable
         Run(() => mercury.RegisterRead(0x00), "<= FPGA address");
         Assert.Equal(unchecked((int)0xAFFE0001), mercury.dataread);
     }
+
+    [Fact]
+    public void WritesRegisterAndReadsItBackWithHexAddress()
+    {
+        Connect();
+        Assert.Contains("Wrote 0xDEADBEEF => FPGA address 0x1A", Run(() => mercury.RegisterWrite(0x1A, unchecked((int)0xDEADBEEF)), "=> FPGA"));
+        Assert.Contains("Read 0xDEADBEEF <= FPGA address 0x1A", Run(() => mercury.RegisterRead(0x1A), "<= FPGA"));
+        Assert.Equal(unchecked((int)0xDEADBEEF), mercury.dataread);
+    }
 }
