@@ -42,10 +42,10 @@ public class MercuryUSB : INotifyPropertyChanged
 
     /// <summary>
     /// The arguments are manufacturer ID, device ID, size in bytes, page size, block size and
-    /// sector size in pages. 0x42000 = 1024 pages × 264 bytes.
+    /// sector size in pages. 0x42000 = 1024 pages × 264 bytes, 0x108000 = 4096 pages × 264 bytes.
     /// </summary>
     private FlashChip AT45DB021D = new FlashChip(0x1F, 0x23, 0x42000, 264, 8, 128);
-    private FlashChip AT45DB081D = new FlashChip(0x1F, 0x25, 0x108400, 264, 8, 256);
+    private FlashChip AT45DB081D = new FlashChip(0x1F, 0x25, 0x108000, 264, 8, 256);
 
     public System.Timers.Timer heartbeat;
 
@@ -616,13 +616,13 @@ public class MercuryUSB : INotifyPropertyChanged
 
     private bool _FlashWritePage(byte[] pagedata, int address)
     {
-        // Only the low 10 bits of the page index are used, so page 1024 wraps to page 0. The chip
-        // table allows at most 0x108400 / 264 = 4096 pages.
-        address &= 0x3FF;
+        // The page index has 10 bits on the AT45DB021D and 12 on the AT45DB081D (0x108000 / 264
+        // = 4096 pages).
+        address &= 0xFFF;
 
-        // The 10-bit page index goes into the 0x88 address shifted left by one. For example, page
+        // The page index goes into the 0x88 address shifted left by one. For example, page
         // 300 (0x12C) gives bytes 0x02 and 0x58.
-        byte PageBufByte1 = (byte)((address >> 7) & 0x7);
+        byte PageBufByte1 = (byte)((address >> 7) & 0x1F);
         byte PageBufByte2 = (byte)((address << 1) & 0xFE);
 
         byte[] FlashCommandHdr = { 0x84, 0x00, 0, 0 };          // Command to write page to buffer
