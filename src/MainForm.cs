@@ -69,12 +69,15 @@ public class MainForm : Form
         serial = AddBox("Serial", false, int.MaxValue);
         AddButton("Write EEPROM", delegate { mercury.WriteEEPROM((int)serial.Value); });
 
-        // MercuryUSB raises PropertyChanged on its own threads; the window's thread shows it
+        // MercuryUSB raises PropertyChanged on its own threads; the window's thread shows it. The
+        // console is read here, by the thread that wrote it, as it is not safe to read while
+        // another thread writes it.
         Load += delegate
         {
             mercury.PropertyChanged += delegate (object sender, PropertyChangedEventArgs e)
             {
-                BeginInvoke(new Action<string>(ShowProperty), e.PropertyName);
+                string text = e.PropertyName == "console" ? mercury.console : null;
+                BeginInvoke(new Action<string, string>(ShowProperty), e.PropertyName, text);
             };
             mercury.init();
         };
@@ -130,11 +133,11 @@ public class MainForm : Form
             mercury.FlashWriteBitstream(dialog.FileName);
     }
 
-    private void ShowProperty(string name)
+    private void ShowProperty(string name, string text)
     {
         if (name == "console")
         {
-            console.Text = mercury.console;
+            console.Text = text;
             console.SelectionStart = console.TextLength;
             console.ScrollToCaret();
         }
