@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -13,10 +14,17 @@ using Xunit;
 public class MercuryUSBTests : IDisposable
 {
     private MercuryUSB mercury = new MercuryUSB();
+    private volatile string shown = "";
 
+    // As the window does, the console is read when PropertyChanged tells of it, on the thread
+    // that wrote it: MercuryUSB's console is not safe to read while a job writes it.
     public MercuryUSBTests()
     {
         Board.PlugIn("ME1A");
+        mercury.PropertyChanged += delegate (object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "console") shown = mercury.console;
+        };
         mercury.init();
     }
 
@@ -30,22 +38,22 @@ public class MercuryUSBTests : IDisposable
     // Returns what the job printed.
     private string Run(Action job, string last)
     {
-        int start = mercury.console.Length;
+        int start = shown.Length;
         Stopwatch waited = Stopwatch.StartNew();
         job();
-        while (!mercury.console.Substring(start).Contains(last) || mercury.busy != 0)
+        while (!shown.Substring(start).Contains(last) || mercury.busy != 0)
         {
-            Assert.True(waited.Elapsed.TotalSeconds < 20, "Waited for: " + last + "\n" + mercury.console.Substring(start));
+            Assert.True(waited.Elapsed.TotalSeconds < 20, "Waited for: " + last + "\n" + shown.Substring(start));
             Thread.Sleep(10);
         }
-        return mercury.console.Substring(start);
+        return shown.Substring(start);
     }
 
     private string WriteFile(int length)
     {
         byte[] bytes = new byte[length];
         new Random(length).NextBytes(bytes);
-        string path = Path.GetTempFileName();
+        string path = Path.Combine(Path.GetTempPath(), "mercury-test-" + length + ".bit");
         File.WriteAllBytes(path, bytes);
         return path;
     }
@@ -56,13 +64,96 @@ public class MercuryUSBTests : IDisposable
         Assert.True(mercury.connected);
     }
 
-    [Fact]
-    public void ConnectsIdentifiesFlashAndReadsVersion()
+    [Theory]
+    [InlineData("ME1A", "2Mbit Flash chip detected (ME1A)")]
+    [InlineData("ME1B", "8Mbit Flash chip detected (ME1B)")]
+    public void ConnectsIdentifiesFlashAndReadsVersion(string board, string detected)
     {
+        Board.PlugIn(board);
         Connect();
-        Assert.Contains("2Mbit Flash chip detected (ME1A)", Run(mercury.FlashIdentify, "detected"));
+        Assert.Contains(detected, Run(mercury.FlashIdentify, "detected"));
         Run(() => mercury.RegisterRead(0x00), "<= FPGA address");
         Assert.Equal(unchecked((int)0xAFFE0001), mercury.dataread);
+    }
+
+    [Fact]
+    public void ConnectsByDescriptionAndByIndexAndDisconnects()
+    {
+        Connect();
+        Run(mercury.Disconnect, "Disconnected.");
+        Assert.False(mercury.connected);
+        Assert.Contains("serial number is ME000001.", Run(() => mercury.Connect(true, 0), "Connected to board"));
+        Assert.True(mercury.connected);
+    }
+
+    [Fact]
+    public void RefusesSecondConnectDisconnectAndMissingDevice()
+    {
+        Run(mercury.Disconnect, "Already Disconnected!");
+        Run(() => mercury.Connect(true, 1), "Unable to connect.");
+        Assert.False(mercury.connected);
+        Connect();
+        Run(() => mercury.Connect(false, 0), "Already Connected!");
+    }
+
+    [Fact]
+    public void ListsDevices()
+    {
+        string printed = Run(mercury.ListDevices, "Description: Mercury FPGA");
+        Assert.Contains("Number of FTDI devices: 1", printed);
+        Assert.Contains("Serial Number: ME000001", printed);
+    }
+
+    [Fact]
+    public void LosesConnectionWhenCableIsPulled()
+    {
+        Connect();
+        Board.PluggedIn = false;
+        Run(() => { }, "Connection lost.");
+        Assert.False(mercury.connected);
+    }
+
+    [Fact]
+    public void WritesEepromThatTheBoardIsFoundBy()
+    {
+        Board.Description = "FT232R USB UART";
+        Run(() => mercury.Connect(true, 0), "Connected to board");
+        Assert.True(mercury.WriteEEPROM(1234));
+        Run(mercury.Disconnect, "Disconnected.");
+        Assert.Contains("serial number is 1234.", Run(() => mercury.Connect(false, 0), "Connected to board"));
+    }
+
+    [Fact]
+    public void ErasesFlash()
+    {
+        Array.Clear(Board.Flash, 0, Board.Flash.Length);
+        Connect();
+        Run(mercury.FlashChipErase, "Flash erase successful.");
+        Assert.True(Board.Flash.All(b => b == 0xFF));
+    }
+
+    [Fact]
+    public void SetsPins()
+    {
+        Connect();
+        mercury.SetPins(0x2A);
+        for (int i = 0; i < 200 && Board.Pins != 0x2A; i++) Thread.Sleep(10);
+        Assert.Equal(0x2A, Board.Pins);
+    }
+
+    [Fact]
+    public void PassesLoopbackTest()
+    {
+        Connect();
+        string printed = Run(mercury.TestLoopback, "101010101010101 (pins 29:15 <= pins 14:0)  PASS");
+        Assert.Equal(9, printed.Split("PASS").Length - 1);
+        Assert.DoesNotContain("FAIL", printed);
+    }
+
+    [Fact]
+    public void ConvertsHexToBinary()
+    {
+        Assert.Equal("10100101", mercury.HexToBinary(0xA5));
     }
 
     [Fact]
