@@ -12,7 +12,7 @@ namespace FTD2XX_NET
 {
     public static class Board
     {
-        public const int PageSize = 264;
+        private const int PageSize = 264;
 
         public static bool PluggedIn;
         public static string Description;
@@ -29,7 +29,7 @@ namespace FTD2XX_NET
 
         /* The pins' levels as the board sees them, and the level its devices drive onto MISO */
         public static byte Pins = 0xFF;
-        public static bool Miso = true;
+        internal static bool Miso = true;
         private static Device flash = new Device(FlashReply, FlashExecute);
         private static Device fpga = new Device(FpgaReply, FpgaExecute);
 
