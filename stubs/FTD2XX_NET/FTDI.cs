@@ -104,19 +104,22 @@ namespace FTD2XX_NET
 
         public FT_STATUS GetSerialNumber(out string serial)
         {
-            serial = Ready() == FT_STATUS.FT_OK ? Board.SerialNumber : "";
-            return Ready();
+            FT_STATUS status = Ready();
+            serial = status == FT_STATUS.FT_OK ? Board.SerialNumber : "";
+            return status;
         }
 
         public FT_STATUS GetDeviceID(ref uint id)
         {
-            if (Ready() == FT_STATUS.FT_OK) id = device_id;
-            return Ready();
+            FT_STATUS status = Ready();
+            if (status == FT_STATUS.FT_OK) id = device_id;
+            return status;
         }
 
         public FT_STATUS WriteFT232REEPROM(FT232R_EEPROM_STRUCTURE ee)
         {
-            if (Ready() != FT_STATUS.FT_OK) return Ready();
+            FT_STATUS status = Ready();
+            if (status != FT_STATUS.FT_OK) return status;
             Board.Description = ee.Description;
             Board.SerialNumber = ee.SerialNumber;
             return FT_STATUS.FT_OK;
@@ -131,7 +134,8 @@ namespace FTD2XX_NET
         // Mode 0x01 is asynchronous bit-bang; any other mode leaves no pin driven by Write
         public FT_STATUS SetBitMode(byte mask, byte mode)
         {
-            if (Ready() != FT_STATUS.FT_OK) return Ready();
+            FT_STATUS status = Ready();
+            if (status != FT_STATUS.FT_OK) return status;
             outputs = mode == 0x01 ? mask : (byte)0;
             Board.Drive(Driven());
             return FT_STATUS.FT_OK;
@@ -140,7 +144,8 @@ namespace FTD2XX_NET
         // Each char is one pin state; only the output pins follow it
         public FT_STATUS Write(string data, int numBytesToWrite, ref uint numBytesWritten)
         {
-            if (Ready() != FT_STATUS.FT_OK) return Ready();
+            FT_STATUS status = Ready();
+            if (status != FT_STATUS.FT_OK) return status;
             for (int i = 0; i < numBytesToWrite; i++)
             {
                 latch = (byte)data[i];
@@ -152,7 +157,8 @@ namespace FTD2XX_NET
 
         public FT_STATUS GetPinStates(ref byte bitMode)
         {
-            if (Ready() != FT_STATUS.FT_OK) return Ready();
+            FT_STATUS status = Ready();
+            if (status != FT_STATUS.FT_OK) return status;
             // Inputs read the board's MISO on pin 3 and are pulled up elsewhere
             byte inputs = (byte)(Board.Miso ? 0xFF : 0xF7);
             bitMode = (byte)((latch & outputs) | (inputs & ~outputs));
