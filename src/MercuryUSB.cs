@@ -139,9 +139,9 @@ public class MercuryUSB : INotifyPropertyChanged
     /* Periodically checks for a USB device */
     private void HeartbeatTick(object sender, ElapsedEventArgs eArgs)
     {
-        // busy is the only lock between the heartbeat and the worker threads. Its check and set
-        // are not atomic, and a value of 2 means an operation is in progress.
-        if (busy != 0) return;
+        // busy is the only lock between the heartbeat and the worker threads. It is taken with
+        // Interlocked.CompareExchange, and a value of 2 means an operation is in progress.
+        if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0) return;
         
         busy = 1;
 
@@ -166,7 +166,7 @@ public class MercuryUSB : INotifyPropertyChanged
         Thread threadSetPins = new Thread(delegate()
         {
 
-            while (busy != 0) ;
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
 
             // Switches back to asynchronous bit-bang mode with all 8 pins as outputs, so the raw
@@ -187,14 +187,15 @@ public class MercuryUSB : INotifyPropertyChanged
         Thread threadConnect = new Thread(delegate()
         {
 
-            // Connect does not wait on busy. The heartbeat is only started after a successful
-            // open, so the two should not overlap.
+            // Connect waits on busy like the other jobs. The heartbeat is only started after a
+            // successful open.
             if (connected)
             {
                 ConsoleWriteLine("Already Connected!");
                 return;
             }
 
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
             connected = _Connect(ConnectByIndex, Index);
             if (connected) heartbeat.Start();
@@ -216,6 +217,7 @@ public class MercuryUSB : INotifyPropertyChanged
                 return;
             }
 
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
             // _Disconnect returns false when the close succeeds, so its result can be assigned
             // straight to connected.
@@ -235,7 +237,7 @@ public class MercuryUSB : INotifyPropertyChanged
         Thread threadFlashIdentify = new Thread(delegate()
         {
 
-            while (busy != 0) ;
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
 
 
@@ -256,7 +258,7 @@ public class MercuryUSB : INotifyPropertyChanged
         Thread threadFlashChipErase = new Thread(delegate()
         {
                        
-            while (busy != 0) ;
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
             
             // The PROG pin is held during identify and erase or write, and always released
@@ -295,7 +297,7 @@ public class MercuryUSB : INotifyPropertyChanged
         Thread threadFlashWriteBitstream = new Thread(delegate()
         {
 
-            while (busy != 0) ;
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
             
             AssertProgPin(true);
@@ -329,7 +331,7 @@ public class MercuryUSB : INotifyPropertyChanged
     {
         Thread threadregwrite = new Thread(delegate()
         {
-            while (busy != 0) ;
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
          
             _RegisterWrite((byte)(address), datawrite);
@@ -345,7 +347,7 @@ public class MercuryUSB : INotifyPropertyChanged
     {
         Thread threadregread = new Thread(delegate()
         {
-            while (busy != 0) ;
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
 
             dataread = _RegisterRead((byte)(address));
@@ -362,7 +364,7 @@ public class MercuryUSB : INotifyPropertyChanged
     {
         Thread threadtestloopback = new Thread(delegate()
         {
-            while (busy != 0) ;
+            while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
 
             _testloopback();
