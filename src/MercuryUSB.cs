@@ -334,7 +334,7 @@ public class MercuryUSB : INotifyPropertyChanged
             while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
          
-            _RegisterWrite((byte)(address), datawrite);
+            _RegisterWrite(address, datawrite);
         
             busy = 0;
             ConsoleWriteLine(" Wrote 0x" + datawrite.ToString("X").PadLeft(8, '0') + " => FPGA address 0x" + address.ToString("X2"));
@@ -350,7 +350,7 @@ public class MercuryUSB : INotifyPropertyChanged
             while (Interlocked.CompareExchange(ref _busy, 2, 0) != 0) ;
             busy = 2;
 
-            dataread = _RegisterRead((byte)(address));
+            dataread = _RegisterRead(address);
 
 
             busy = 0;
@@ -563,7 +563,7 @@ public class MercuryUSB : INotifyPropertyChanged
             return false;
         // The file can be at most flashChip.Size bytes. This check comes before the erase, so a
         // file that is too big leaves the flash untouched.
-        if (bitstream.Length > (long)flashChip.Size)
+        if (bitstream.Length > flashChip.Size)
         {
             ConsoleWriteLine("Bitfile too big! (> " + flashChip.Size + " Bytes)");
             return false;
@@ -983,7 +983,7 @@ public class MercuryUSB : INotifyPropertyChanged
 
         _RegisterWrite(0x04, pattern);
         ConsoleWriteLine("************************");
-        ConsoleWriteLine(Convert.ToString(pattern, 2).PadLeft(15, '0').ToString() + " TEST PATTERN ");
+        ConsoleWriteLine(Convert.ToString(pattern, 2).PadLeft(15, '0') + " TEST PATTERN ");
         // Register 0x01 picks the loopback direction (1 or 2). The sleep gives the FPGA time to
         // latch the pins before the read.
         _RegisterWrite(0x01, 1);
@@ -991,18 +991,18 @@ public class MercuryUSB : INotifyPropertyChanged
         Thread.Sleep(200);
         datain = _RegisterRead(0x02);
         if (datain != pattern)
-            ConsoleWriteLine(Convert.ToString(datain, 2).PadLeft(15, '0').ToString() + " (pins 14:0  <= pins 29:15) FAIL");
+            ConsoleWriteLine(Convert.ToString(datain, 2).PadLeft(15, '0') + " (pins 14:0  <= pins 29:15) FAIL");
         else
-            ConsoleWriteLine(Convert.ToString(datain, 2).PadLeft(15, '0').ToString() + " (pins 14:0  <= pins 29:15) PASS");
+            ConsoleWriteLine(Convert.ToString(datain, 2).PadLeft(15, '0') + " (pins 14:0  <= pins 29:15) PASS");
 
         _RegisterWrite(0x01, 2);
         // Machine delay for propagation
         Thread.Sleep(200);
         datain = _RegisterRead(0x03);
         if (datain != pattern)
-            ConsoleWriteLine(Convert.ToString(datain, 2).PadLeft(15, '0').ToString() + " (pins 29:15 <= pins 14:0)  FAIL");
+            ConsoleWriteLine(Convert.ToString(datain, 2).PadLeft(15, '0') + " (pins 29:15 <= pins 14:0)  FAIL");
         else
-            ConsoleWriteLine(Convert.ToString(datain, 2).PadLeft(15, '0').ToString() + " (pins 29:15 <= pins 14:0)  PASS");
+            ConsoleWriteLine(Convert.ToString(datain, 2).PadLeft(15, '0') + " (pins 29:15 <= pins 14:0)  PASS");
 
         return true;
     }
