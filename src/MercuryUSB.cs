@@ -484,15 +484,13 @@ public class MercuryUSB : INotifyPropertyChanged
         // This is a four-byte chip-erase opcode sequence. The chip is deselected after sending it
         // and then polled until ready.
         byte[] FlashCmd = { 0xC7, 0x94, 0x80, 0x9A };
-        bool _success = false;
 
         ConsoleWriteLine("Erasing Flash chip. This may take a moment. Please wait...");
 
         SPI_OutBytes(FlashCmd, select_flash);
         SPI_Deselect();
-        _success = _FlashPollDone(true);
         
-        return _success;
+        return _FlashPollDone(true);
     }
 
     private bool _FlashEraseSectors(UInt16 numSectors)
@@ -692,7 +690,6 @@ public class MercuryUSB : INotifyPropertyChanged
     private int _RegisterRead(byte address)
     {
         byte[] response = new byte[4];
-        int data = 0;
 
         SPI_OutByte(address, select_fpga);
         SPI_OutByte(1, select_fpga);
@@ -704,12 +701,10 @@ public class MercuryUSB : INotifyPropertyChanged
 
         // The four bytes are put back together big-endian, so bit 31 of response[0] can make the
         // result negative.
-        data = (response[3] |
+        return (response[3] |
                 response[2] << 8 |
                 response[1] << 16 |
                 response[0] << 24);
-        
-        return data;
     }
 
     private byte[] ReadFile(string filePath)
