@@ -974,7 +974,7 @@ public class MercuryUSB : INotifyPropertyChanged
         Int32 datain = 0;
         // The pattern covers 15 loopback pins. It is masked so that the read-back comparison is
         // like for like.
-        pattern &= 0x7FFF; //0b01111 1111 1111 1111
+        pattern &= 0x7FFF; //0b0111 1111 1111 1111
 
         _RegisterWrite(0x04, pattern);
         ConsoleWriteLine("************************");
